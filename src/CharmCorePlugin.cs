@@ -49,7 +49,7 @@ namespace CharmCore
 
         internal void Unpatch()
         {
-            Harmony?.UnpatchSelf();
+            Harmony?.UnpatchAll(Harmony.Id);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using HarmonyLib;
 using CharmCore.Api;
 using CharmCore.Domain;
+using CharmCore.Net;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
