@@ -99,6 +99,7 @@ namespace CharmCore.Tests
             JoinRoom(asHost: true);
             var amulet = Spawn();
             PocketsApi.Store(Key(Peer), 0, amulet);
+            Assert.Empty(Amulet.Carried);
             Run(4f);
             PocketsApi.Remove(Key(Peer), 0);
             Run(3f);
@@ -324,6 +325,12 @@ namespace CharmCore.Tests
             var output = Capture(() => Run(1f));
             Assert.False(spawnNow.Value);
             Assert.Contains("Debug.SpawnNow needs Debug.DebugMode", output);
+
+            Entry<bool>(CharmConfig, "Debug", "DebugMode").Value = true;
+            GameScene.EndLevel();
+            spawnNow.Value = true;
+            output = Capture(() => Run(1f));
+            Assert.Contains("Debug.SpawnNow only works inside a level", output);
             Assert.Equal(2, Object.FindObjectsOfType<ValuableObject>().Length);
         }
     }

@@ -156,6 +156,7 @@ namespace CharmCore.Tests
     // A charm mod's charm: it charges in 10 s, cools down for 5 s, wears 2% and binds two settings.
     internal sealed class TestCharm : Charm
     {
+        internal bool BrokenDescription;
         internal Action<PlayerHurtContext> OnHurt;
         internal Action<WearContext> OnWear;
         internal readonly List<(PlayerAvatar Sender, string Action, object[] Args)> Requests =
@@ -165,7 +166,8 @@ namespace CharmCore.Tests
         public override string DisplayName => "Test Amulet";
         public override IReadOnlyList<string> ValuablePrefabNames => new[] { "Test Amulet" };
         public override float ChargeSeconds => 10f;
-        protected override string Description => "Press [interact] to glow.";
+        protected override string Description =>
+            BrokenDescription ? throw new InvalidOperationException("broken") : "Press [interact] to glow.";
         protected override float DefaultWearPercent => 2f;
         protected override float? DefaultCooldownSeconds => 5f;
 
