@@ -44,12 +44,19 @@ namespace Photon.Realtime
     {
         public Hashtable CustomProperties { get; } = new Hashtable();
 
-        // Merges the given properties into the room's.
+        // Merges the given properties into the room's. A null value removes its key.
         public bool SetCustomProperties(Hashtable propertiesToSet)
         {
             foreach (var pair in propertiesToSet)
             {
-                CustomProperties[pair.Key] = pair.Value;
+                if (pair.Value == null)
+                {
+                    CustomProperties.Remove(pair.Key);
+                }
+                else
+                {
+                    CustomProperties[pair.Key] = pair.Value;
+                }
             }
             return true;
         }

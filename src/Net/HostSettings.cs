@@ -34,11 +34,16 @@ namespace CharmCore.Net
             {
                 values[charm.EnabledKey] = charm.LocalEnabled;
                 values[charm.WearKey] = charm.LocalWearPercent;
-                // With no local cooldown the key is not written, and peers fall back to their own
+                // With no local cooldown the key is cleared, and peers fall back to their own
                 // value.
                 if (charm.LocalCooldownSeconds.HasValue)
                 {
                     values[charm.CooldownKey] = charm.LocalCooldownSeconds.Value;
+                }
+                else
+                {
+                    // A null value removes the room's earlier key.
+                    values[charm.CooldownKey] = null;
                 }
                 foreach (var setting in charm.Settings)
                 {
