@@ -27,8 +27,8 @@ namespace CharmCore.Net
             // These keys must match the ones the getters are asked for.
             var values = new Hashtable
             {
-                { "core.enabled", ConfigurationController.LocalCoreEnabled },
-                { "core.wear", ConfigurationController.LocalWearMultiplier },
+                { ConfigurationController.EnabledKey, ConfigurationController.LocalCoreEnabled },
+                { ConfigurationController.WearMultiplierKey, ConfigurationController.LocalWearMultiplier },
             };
             foreach (var charm in CharmsApi.All)
             {
@@ -57,7 +57,7 @@ namespace CharmCore.Net
         {
             object value;
             if (UseHostValues
-                && ((Hashtable)PhotonNetwork.CurrentRoom.CustomProperties).TryGetValue(key, out value)
+                && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(key, out value)
                 && value is bool)
             {
                 return (bool)value;
@@ -69,7 +69,7 @@ namespace CharmCore.Net
         {
             object value;
             if (UseHostValues
-                && ((Hashtable)PhotonNetwork.CurrentRoom.CustomProperties).TryGetValue(key, out value)
+                && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(key, out value)
                 && value is float)
             {
                 return (float)value;
