@@ -1,5 +1,6 @@
 using HarmonyLib;
 using Photon.Pun;
+using CharmCore.Net;
 using UnityEngine;
 
 namespace CharmCore.Patches
@@ -15,7 +16,7 @@ namespace CharmCore.Patches
             float valueLost, int breakLevel, bool _loseValue, PhotonMessageInfo _info)
         {
             // -77 is charm-core's own break level. Everything else goes to the game unchanged.
-            if (breakLevel != -77)
+            if (breakLevel != CharmWear.QuietBreakLevel)
             {
                 // Not charm-core's business: back to the game's own method untouched.
                 return true;
@@ -28,13 +29,13 @@ namespace CharmCore.Patches
                 return false;
             }
 
-            ValuableObject valuableActive = __instance.valuableObject;
-            if (_loseValue && valuableActive != null)
+            ValuableObject valuable = __instance.valuableObject;
+            if (_loseValue && valuable != null)
             {
                 // For example: original 1000, current 160, loss 20. The value drops to 140, which
                 // is below 150, so the object is destroyed.
-                valuableActive.dollarValueCurrent -= valueLost;
-                if (valuableActive.dollarValueCurrent < valuableActive.dollarValueOriginal * 0.15f
+                valuable.dollarValueCurrent -= valueLost;
+                if (valuable.dollarValueCurrent < valuable.dollarValueOriginal * 0.15f
                     && !SemiFunc.RunIsTutorial())
                 {
                     __instance.DestroyObject(true, false);
