@@ -123,7 +123,7 @@ namespace CharmCore.Ui
         /// <summary>
         /// The last text written to the label. It is only rewritten when the text changes.
         /// </summary>
-        private string lastSeconds = string.Empty;
+        private string lastLabelText = string.Empty;
         private bool shown;
         private TextMeshProUGUI valueLabel;
         /// <summary>
@@ -194,14 +194,14 @@ namespace CharmCore.Ui
             veil.fillAmount = forCharge ? 1f - charge : WearMath.CooldownFraction(remaining, total);
 
             // A charging charm shows how full it is, not a countdown that means nothing on it.
-            string shown = forCharge
+            string labelText = forCharge
                 ? Mathf.FloorToInt(charge * 100f).ToString(CultureInfo.InvariantCulture) + "%"
                 : remaining >= 10f ? Mathf.CeilToInt(remaining).ToString(CultureInfo.InvariantCulture)
                 : remaining.ToString("0.0", CultureInfo.InvariantCulture);
-            if (shown != lastSeconds)
+            if (labelText != lastLabelText)
             {
-                lastSeconds = shown;
-                label.text = shown;
+                lastLabelText = labelText;
+                label.text = labelText;
             }
 
             SetVisible(true);
@@ -260,8 +260,8 @@ namespace CharmCore.Ui
             }
 
             LabelBox seconds;
-            LabelBox charm;
-            SlotLayout.Split(left, right, top, bottom, out seconds, out charm);
+            LabelBox valueBox;
+            SlotLayout.Split(left, right, top, bottom, out seconds, out valueBox);
             if (seconds.Width <= 0f)
             {
                 return;
@@ -286,7 +286,7 @@ namespace CharmCore.Ui
                 valueLaidOut = true;
             }
 
-            Place(value, charm, cam);
+            Place(value, valueBox, cam);
 
             lastLeft = left;
             lastRight = right;
@@ -360,7 +360,7 @@ namespace CharmCore.Ui
             // is shown.
             valueLaidOut = false;
             layoutDone = false;
-            lastSeconds = string.Empty;
+            lastLabelText = string.Empty;
 
             TextMeshProUGUI value = valueLabel;
             valueLabel = null;
