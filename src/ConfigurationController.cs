@@ -7,7 +7,7 @@ namespace CharmCore
     {
         private static ConfigFile ConfigFile { get; set; }
 
-        private static ConfigEntry<bool> Enabled { get; set; }
+        private static ConfigEntry<bool> EnabledEntry { get; set; }
         private static ConfigEntry<float> WearMultiplierEntry { get; set; }
         private static ConfigEntry<bool> ShowDescriptionsEntry { get; set; }
 
@@ -19,7 +19,7 @@ namespace CharmCore
         /// </summary>
         internal static bool ShowDescriptions   => ShowDescriptionsEntry?.Value ?? true;
 
-        internal static bool LocalCoreEnabled   => Enabled?.Value ?? true;
+        internal static bool LocalCoreEnabled   => EnabledEntry?.Value ?? true;
         internal static float LocalWearMultiplier => WearMultiplierEntry?.Value ?? 1f;
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace CharmCore
         {
             ConfigFile = config;
             
-            Enabled = ConfigFile.Bind(
+            EnabledEntry = ConfigFile.Bind(
                 "General",
                 "Enabled",
                 true,
