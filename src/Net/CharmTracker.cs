@@ -576,7 +576,7 @@ namespace CharmCore.Net
             var right = Vector3.Cross(Vector3.up, forward);
             var start = xform.position + forward * SpawnDistance + right * (SideStep * index);
             RaycastHit hit;
-            var floor = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            var floor = SemiFunc.LayerMaskGetVisionObstruct();
             // The ray starts 2 m above the spot and reaches 6 m, so it finds floors down to 4 m
             // below it. The item then sits 0.2 m above the hit.
             if (Physics.Raycast(start + Vector3.up * 2f, Vector3.down, out hit, 6f, floor))
